@@ -1,0 +1,7 @@
+namespace HouseCommon
+{
+    public class HouseConfig
+    {
+        public const string Key = "jalvarix";
+    }
+}
