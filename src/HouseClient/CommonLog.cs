@@ -165,14 +165,7 @@ namespace HouseClient
             if (!string.IsNullOrEmpty(msg))
             {
                 errContent.AppendLine("===============================================================================================");
-                if (ex != null)
-                {
-                    errContent.AppendLine(msg); errContent.AppendLine(); errContent.AppendLine();
-                }
-                else
-                {
-                    errContent.AppendLine(); errContent.AppendLine();
-                }
+                errContent.AppendLine(msg); errContent.AppendLine(); errContent.AppendLine();
             }
             lock (this._syncRoot)
             {

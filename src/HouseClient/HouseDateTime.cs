@@ -3,9 +3,7 @@ using System.Timers;
 using System.Web;
 using System.Security.Cryptography;
 using HouseClient;
-using Openlab.Framework.Utils;
 using System.Data.SQLite;
-using Gipmis.Client.Utils;
 using System.Data.Common;
 
 namespace HouseClient

@@ -210,7 +210,7 @@ namespace HouseCommon
                 // clock. VipType is a bit set, and the flag must be fully present.
                 if (VipTime > HouseGlobal.SrvDateTime)
                 {
-                    if ((VipType & (int)OpenFunctionFlag.MoreSiteAccount) == (int)OpenFunctionFlag.MoreSiteAccount)
+                    if ((VipType & (int)HouseCommon.VipType.MoreSiteAccountUser) == (int)HouseCommon.VipType.MoreSiteAccountUser)
                     {
                         return true;
                     }

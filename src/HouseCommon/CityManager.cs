@@ -15,7 +15,6 @@ using System.Collections;
 using System.Text;
 using System.Xml;
 using System.IO;
-using Gipmis.Client.Utils;
 using HouseClient;
 using System.Data.SQLite;
 using System.Xml.Serialization;

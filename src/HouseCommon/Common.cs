@@ -2,7 +2,6 @@ using System.Timers;
 using System.Web;
 using System.Security.Cryptography;
 using HouseClient;
-using Openlab.Framework.Utils;
 using System.Data.SQLite;
 using System.Data.Common;
 

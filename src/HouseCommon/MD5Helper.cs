@@ -52,7 +52,7 @@ namespace HouseCommon
                 using (fileStream)
                 {
                     byte[] data = md5Hasher.ComputeHash(fileStream);
-                    return Encode(data);
+                    return BitConverter.ToString(data).Replace("-", "");
                 }
             }
         }

@@ -102,7 +102,7 @@ namespace HouseCommon
             {
                 // Cleared first so that districts of the previously loaded city do not remain.
                 _dictSubArea.Clear();
-                string fileName = Path.Combine(Path.Combine(CityManager.ZalvavanPath , "citys"), city + ".dml");
+                string fileName = Path.Combine(Path.Combine(CityManager.FktongPath , "citys"), city + ".dml");
 
                 if (vItem.ChildList == null || vItem.ChildList.Count == 0)
                 {

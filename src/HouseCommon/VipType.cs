@@ -3,7 +3,6 @@ using System.Web;
 using System.Security.Cryptography;
 using HouseClient;
 using System.Data.SQLite;
-using Openlab.Framework.Utils;
 
 namespace HouseCommon
 {
