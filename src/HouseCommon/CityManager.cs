@@ -657,6 +657,7 @@ namespace HouseCommon
             };
             if (ht["Refresh"] != null)
             {
+                item._refreshTime = DateTime.Parse(ht["Refresh"].ToString());
             }
             if (ht["ChildList"] != null)
             {

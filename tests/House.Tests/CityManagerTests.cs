@@ -87,6 +87,9 @@ namespace House.Tests
             Assert.Equal("天河", copy.GetChild("天河").Text);
             Assert.Same(copy, copy.GetChild("天河").Parent);
             Assert.Null(copy.GetChild("南山"));
+            CityItem refreshed = new CityItem { Text = "天河", Pingyin = "tianhe", PyHead = "th" };
+            refreshed.Update();
+            Assert.Equal(refreshed.ToHashTable()["Refresh"], CityItem.Crate(refreshed.ToHashTable(), null).ToHashTable()["Refresh"]);
         }
 
         [Fact]
