@@ -245,7 +245,7 @@ namespace HouseCommon
                 //http://esf.jinan.soufun.com/chushou/1_51529096.htm
                 if (url.Contains("http://esf."))
                 {
-                    return CitySiteConfig.SubString(url, "esf", ".soufun");
+                    return CitySiteConfig.SubString(url, "esf.", ".soufun");
                 }
                 else return string.Empty;
             }

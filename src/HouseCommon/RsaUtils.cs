@@ -82,7 +82,7 @@ namespace HouseCommon {
                 biRadixSquared = 4294967296L;
             }
             RsaUtils.RSAKeyPair rSAKeyPair = new RsaUtils.RSAKeyPair(e, m, maxDigits);
-            char[] array = new char[rSAKeyPair.chunkSize];
+            char[] array = new char[((s.Length - 1) / rSAKeyPair.chunkSize + 1) * rSAKeyPair.chunkSize];
             int num = s.Length;
             int i = 0;
             while (i < num) {
@@ -409,6 +409,7 @@ namespace HouseCommon {
                         bigInteger.GetData()[i] += 65536L;
                     num = -RsaUtils.Number(num2 < 0);
                 }
+                bigInteger.isNeg = (num == -1) ? !x.isNeg : x.isNeg;
                 if (num == -1) {
                     num = 0;
                     for (int i = 0; i < x.GetData().Length; i++) {
@@ -465,17 +466,17 @@ namespace HouseCommon {
             }
             bigInteger = RsaUtils.Create(maxDigits);
             bigInteger2 = x;
-            int num3 = (int)System.Math.Ceiling((double)(num2 / 16)) - 1;
+            int num3 = (int)System.Math.Ceiling(((double)num2 / 16)) - 1;
             int num4 = 0;
-            while (y.GetData()[num3] < 8L) {
+            while (y.GetData()[num3] < 32768L) {
                 y = RsaUtils.biShiftLeft(y, 1, maxDigits);
                 num4++;
                 num2++;
-                num3 = (int)System.Math.Ceiling((double)(num2 / 16)) - 1;
+                num3 = (int)System.Math.Ceiling(((double)num2 / 16)) - 1;
             }
             bigInteger2 = RsaUtils.biShiftLeft(bigInteger2, num4, maxDigits);
             num += num4;
-            int num5 = (int)System.Math.Ceiling((double)(num / 16)) - 1;
+            int num5 = (int)System.Math.Ceiling(((double)num / 16)) - 1;
             BigInteger bigInteger3 = RsaUtils.biMultiplyByRadixPower(y, num5 - num3, maxDigits);
             while (RsaUtils.biCompare(bigInteger2, bigInteger3) != -1) {
                 bigInteger.GetData()[num5 - num3]++;

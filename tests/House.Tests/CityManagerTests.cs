@@ -98,6 +98,8 @@ namespace House.Tests
             string id;
             Assert.True(City.CheckSite("liebiao", "广州", out id));
             Assert.Equal("gz", id);
+            Assert.True(City.CheckSite("soufun", "广州", out id));
+            Assert.Equal("gz", id);
             Assert.True(HouseAreaManager.CheckSite("58", "济南", out id));
             Assert.Equal("jn", id);
             Assert.True(City.CheckSite("baixing", "北京", out id));

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Diagnostics;
 using System.IO;
 using HouseClient.Tools;
 using Xunit;
@@ -106,7 +107,7 @@ namespace House.Tests
         }
 
         [Fact]
-        public void RepairWritesItsScriptsAndLeavesOtherErrorsAlone()
+        public void RepairRebuildsADamagedFileAndLeavesOtherErrorsAlone()
         {
             RepairDBHelper.Init();
             string root = Path.Combine(Directory.GetCurrentDirectory(), "repairdb");
@@ -127,6 +128,28 @@ namespace House.Tests
             {
                 Assert.ThrowsAny<DbException>(() => db.ExecuteQuery("select * from house", null));
             }
+
+            // A file whose table page is overwritten, and what the batch step would leave: a
+            // rebuilt copy in repairdb/temp, here from a batch file that does nothing.
+            string name = Guid.NewGuid().ToString("N") + ".db";
+            string damaged = Path.Combine(Directory.GetCurrentDirectory(), name);
+            byte[] bytes = DatabaseBytes("house");
+            int pageSize = bytes[16] << 8 | bytes[17];
+            for (int i = pageSize; i < bytes.Length; i++)
+            {
+                bytes[i] = 0xFF;
+            }
+            File.WriteAllBytes(damaged, bytes);
+            File.WriteAllBytes(Path.Combine(root, "temp", name), DatabaseBytes("house"));
+            File.WriteAllText(Path.Combine(root, "repair.bat"), "#!/bin/sh\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(root, "repair.bat") + "\"").WaitForExit();
+
+            using (DBOperator db = new DBOperator(damaged, true))
+            {
+                Assert.Equal(1, db.ExecuteNonQuery("insert into house (name) values (@name)", new DbParameter[] { new SQLiteParameter("@name", "added") }));
+                Assert.Equal(2L, Convert.ToInt64(db.ExecuteScalar("select count(*) from house", null)));
+            }
+            Assert.Equal(bytes, File.ReadAllBytes(damaged + "_bakfile_" + DateTime.Now.ToString("yyyy_MM_dd")));
         }
     }
 }

@@ -41,15 +41,28 @@ namespace House.Tests
             Assert.Null(CryptoHelper.Decrypt("not base64!", "testkey1"));
         }
 
-        private static System.Numerics.BigInteger FromBigEndian(byte[] bytes)
+        private static System.Numerics.BigInteger FromHex(string hex)
         {
-            byte[] little = new byte[bytes.Length + 1];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                little[i] = bytes[bytes.Length - 1 - i];
-            }
-            return new System.Numerics.BigInteger(little);
+            return System.Numerics.BigInteger.Parse("0" + hex, NumberStyles.HexNumber);
         }
+
+        /// <summary>
+        /// Decrypts EncryptString's chunks with the private exponent: each holds the text's bytes,
+        /// little-endian, raised to e.
+        /// </summary>
+        private static string Decrypt(string cipher, string modulus, string d)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (string chunk in cipher.Split(' '))
+            {
+                byte[] plain = System.Numerics.BigInteger.ModPow(FromHex(chunk), FromHex(d), FromHex(modulus)).ToByteArray();
+                text.Append(Encoding.ASCII.GetString(plain).TrimEnd('\0'));
+            }
+            return text.ToString();
+        }
+
+        private const string FixedModulus = "9d0a3473544ec2133205e3c8865c014479382f1a464d2a608e3911465f1721ee39a351f2b938b3912943fbb5234d6fc2ca02152b2deeaa6a1b17ef0d0d0b6d45acc430e46984e1c93d1b492e3b0c1ef55fa68e48731071bc07ba1dc58b950d29fac477ec4e18f312c9c382aec8240f467bb0de3b086d047d8b79cf139b00eb9d";
+        private const string FixedD = "6fb9aceb4855e819840350b57f71c1ad1798f359fc1e36420fad662eecc4266db8300bc36627830989944665eec1cefb8480cad2b7910f4902119b0f6bf26f407e7a2c86c94ba91df62ab3ebf2ee30d51359b196f878c16602143f6b7528d41569ae15748a886e83da761fa650eada168c69aa64ee8abad26c283eebf80cd139";
 
         [Fact]
         public void RsaEncryptionsDecryptWithThePrivateKey()
@@ -66,12 +79,19 @@ namespace House.Tests
                 string padded = RsaUtils.EncryptStringSoufun("secret123", "10001", modulus, 130);
                 Assert.Equal("secret123", Encoding.ASCII.GetString(rsa.Decrypt(RSAHelper.FromHex(padded.PadLeft(256, '0')), false)));
 
-                // No padding: the text's bytes, little-endian, raised to e.
-                string raw = RsaUtils.EncryptString("secret123", "10001", modulus, 130);
-                System.Numerics.BigInteger cipher = System.Numerics.BigInteger.Parse("0" + raw, NumberStyles.HexNumber);
-                byte[] plain = System.Numerics.BigInteger.ModPow(cipher, FromBigEndian(key.D), FromBigEndian(key.Modulus)).ToByteArray();
-                Assert.Equal("secret123", Encoding.ASCII.GetString(plain).TrimEnd('\0'));
+                // A text of several chunks.
+                string text = new string('x', 150) + "secret123" + new string('y', 41);
+                Assert.Equal(text, Decrypt(RsaUtils.EncryptString(text, "10001", modulus, 130), modulus, RSAHelper.binl2hex(key.D)));
             }
+            // A modulus whose bit length is not a multiple of 16.
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(520))
+            {
+                RSAParameters key = rsa.ExportParameters(true);
+                string modulus = RSAHelper.binl2hex(key.Modulus);
+                Assert.Equal("secret123", Decrypt(RsaUtils.EncryptString("secret123", "10001", modulus, 130), modulus, RSAHelper.binl2hex(key.D)));
+            }
+            // A subtraction that borrows past the top digit during the reduction.
+            Assert.Equal("Kp*r7s}mgQZ7x;cPW@8b", Decrypt(RsaUtils.EncryptString("Kp*r7s}mgQZ7x;cPW@8b", "10001", FixedModulus, 130), FixedModulus, FixedD));
         }
     }
 }

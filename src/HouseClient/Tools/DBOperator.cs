@@ -258,11 +258,8 @@ namespace HouseClient.Tools
                     OpenDB();
                 try
                 {
-                    using (cmd)
-                    {
-                        cmd.Connection = conn as SQLiteConnection;
-                        result = cmd.ExecuteNonQuery();
-                    }
+                    cmd.Connection = conn as SQLiteConnection;
+                    result = cmd.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {
@@ -276,6 +273,7 @@ namespace HouseClient.Tools
                         reoperHandler = new MethodInvoker(() =>
                         {
                             OpenDB();
+                            cmd.Connection = conn as SQLiteConnection;
                             // Sets the captured result, so the retried row count is returned.
                             result = cmd.ExecuteNonQuery();
                         });
@@ -286,6 +284,7 @@ namespace HouseClient.Tools
                 }
                 finally
                 {
+                    cmd.Dispose();
                     if (isAutoClose)
                         this.Dispose();
                 }

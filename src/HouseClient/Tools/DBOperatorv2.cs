@@ -253,11 +253,8 @@ namespace HouseClient.Tools
                     OpenDB();
                 try
                 {
-                    using (cmd)
-                    {
-                        cmd.Connection = conn as SQLiteConnection;
-                        result = cmd.ExecuteNonQuery();
-                    }
+                    cmd.Connection = conn as SQLiteConnection;
+                    result = cmd.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {
@@ -271,6 +268,7 @@ namespace HouseClient.Tools
                         reoperHandler = new MethodInvoker(() =>
                         {
                             OpenDB();
+                            cmd.Connection = conn as SQLiteConnection;
                             // The retried row count goes into the captured result.
                             result = cmd.ExecuteNonQuery();
                         });
@@ -281,6 +279,7 @@ namespace HouseClient.Tools
                 }
                 finally
                 {
+                    cmd.Dispose();
                     if (isAutoClose)
                         this.Dispose();
                 }
