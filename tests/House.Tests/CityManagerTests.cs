@@ -39,7 +39,7 @@ namespace House.Tests
             Assert.Contains("济南=jn", File.ReadAllLines(Citys("58_wuba_.dml")));
             // The downloaded script's address and the date are saved back into the config.
             Assert.Equal(CitySiteFixture.Site + "js/list.cmb.__a.js", ConfigElement("getCityUrl").GetAttribute("getUrl"));
-            Assert.NotEmpty(ConfigElement("getCityUrl").GetAttribute("fresh"));
+            Assert.Equal(System.DateTime.Today, System.DateTime.Parse(ConfigElement("getCityUrl").GetAttribute("fresh")));
 
             Assert.Equal(new[] { "天河", "越秀" }, City.GetAreaList().OrderBy(a => a).ToArray());
             Assert.Equal(new[] { "珠江新城", "石牌" }, City.GetCommonList("天河"));
@@ -100,6 +100,10 @@ namespace House.Tests
             Assert.Equal("gz", id);
             Assert.True(City.CheckSite("soufun", "广州", out id));
             Assert.Equal("gz", id);
+            Assert.True(City.CheckSite("foloda", "济南", out id));
+            Assert.Equal("jn", id);
+            Assert.True(City.CheckSite("anyhouse", "北京", out id));
+            Assert.Equal("bj", id);
             Assert.True(HouseAreaManager.CheckSite("58", "济南", out id));
             Assert.Equal("jn", id);
             Assert.True(City.CheckSite("baixing", "北京", out id));
@@ -165,29 +169,35 @@ namespace House.Tests
             City.RefreshCityArea("济南", false, other);
             Assert.False(File.Exists(other));
 
-            File.Delete(Citys("北京.dml"));
+            // Refreshing all cities downloads 济南 again although it has districts.
+            File.WriteAllText(path, "stale");
             City.RefreshAllCityArea();
-            Assert.Equal(new[] { "朝阳|望京,三里屯,", "海淀|中关村,五道口," }, File.ReadAllLines(Citys("北京.dml"), Encoding.UTF8));
-            Assert.True(File.Exists(Citys("烟台.dml")));
+            Assert.Equal(new[] { "历下|泉城路,", "市中|经四路," }, File.ReadAllLines(path, Encoding.UTF8));
+            Assert.Equal(new[] { "福山|清洋,", "莱山|黄海路," }, File.ReadAllLines(Citys("烟台.dml"), Encoding.UTF8));
         }
 
         [Fact]
         public void DownloadsPagesAndFailsOnMissingOnes()
         {
-            SimpleHousePostData getter = new SimpleHousePostData(new HttpClient(null, Encoding.UTF8));
-            string body = getter.DownloadString(CitySiteFixture.Site + "index.html");
-            Assert.Contains("list.cmb.__a.js", body);
-            Assert.Equal(CitySiteFixture.Site + "index.html", getter.Url);
-            Assert.Same(body, getter.CurHtml);
+            using (EchoSite site = new EchoSite())
+            {
+                SimpleHousePostData getter = new SimpleHousePostData(new HttpClient(null, Encoding.UTF8));
+                string body = getter.DownloadString(EchoSite.Site + "login");
+                Assert.Equal("/login|||||gzip, deflate", body);
+                Assert.Same(body, getter.CurHtml);
 
-            // The next call sends the last page as its referer, with extra headers and a user agent.
-            string msg;
-            Dictionary<string, string> heads = new Dictionary<string, string> { { "User-Agent", "HouseTest" }, { "X-Test", "1" } };
-            Assert.True(getter.DownloadString(CitySiteFixture.Site + "district/jn", getter.Url, heads, out body, out msg));
-            Assert.Contains("历下", body);
+                // The next call sends the last page as its referer, the extra headers, the user
+                // agent and the cookie that the last page set, and follows the redirect.
+                string msg;
+                Dictionary<string, string> heads = new Dictionary<string, string> { { "User-Agent", "HouseTest" }, { "X-Test", "1" } };
+                Assert.True(getter.DownloadString(EchoSite.Site + "moved", getter.Url, heads, out body, out msg));
+                Assert.Equal("/echo|" + EchoSite.Site + "login|HouseTest|1|sid=42|gzip, deflate", body);
+                Assert.Equal(EchoSite.Site + "echo", getter.Url);
 
-            Assert.False(getter.DownloadString(CitySiteFixture.Site + "missing.html", null, null, out body, out msg));
-            Assert.Contains("404", msg);
+                Assert.False(getter.DownloadString(EchoSite.Site + "missing", null, null, out body, out msg));
+                Assert.Contains("404", msg);
+                Assert.Equal(4, site.MissingRequests);
+            }
         }
     }
 }

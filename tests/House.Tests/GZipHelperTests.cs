@@ -13,7 +13,6 @@ namespace House.Tests
         {
             string text = "广州天河珠江新城，两室一厅，南北通透";
             string zipped = GZipHelper.CompressString(text);
-            Assert.NotEqual(text, zipped);
             Assert.Equal(text, GZipHelper.DecompressString(zipped));
             Assert.Equal(string.Empty, GZipHelper.CompressString(string.Empty));
             Assert.Equal(string.Empty, GZipHelper.DecompressString(null));

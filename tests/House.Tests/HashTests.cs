@@ -10,23 +10,14 @@ namespace House.Tests
     public class HashTests
     {
         [Fact]
-        public void StreamDigestEqualsFileDigest()
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllText(path, "abc");
-            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", MD5Helper.EncodeFile(path));
-            Assert.Equal(MD5Helper.EncodeFile(path), MD5Helper.Encode(new FileStream(path, FileMode.Open, FileAccess.Read)));
-            File.Delete(path);
-        }
-
-        [Fact]
         public void DigestsTextAndFiles()
         {
-            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", MD5Helper.Encode("abc"));
             Assert.Equal("kAFQmDzST7DWlj99KOF/cg==", CryptoHelper.MakeMD5("abc"));
             Assert.Equal(CryptoHelper.MakeMD5("abc"), CryptoHelper.MakeMD5("a", "bc"));
             string path = Path.GetTempFileName();
             File.WriteAllText(path, "abc");
+            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", MD5Helper.EncodeFile(path));
+            Assert.Equal(MD5Helper.EncodeFile(path), MD5Helper.Encode(new FileStream(path, FileMode.Open, FileAccess.Read)));
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", CryptoHelper.MD5File(path));
             File.Delete(path);
             Assert.Equal(string.Empty, CryptoHelper.MD5File(path));

@@ -17,7 +17,12 @@ namespace House.Tests
             string browser = Path.Combine(CityManager.CurrentPath, "browser.sh");
             string opened = Path.Combine(CityManager.CurrentPath, "opened.txt");
             File.Delete(opened);
-            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"http\shell\open\command"))
+            // The first key on the way that is missing is created here and removed afterwards;
+            // otherwise the command's earlier value is put back.
+            string command = @"http\shell\open\command";
+            string created = new[] { "http", @"http\shell", @"http\shell\open", command }.FirstOrDefault(k => Registry.ClassesRoot.OpenSubKey(k) == null);
+            object before = created == null ? Registry.ClassesRoot.OpenSubKey(command).GetValue("") : null;
+            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(command))
             {
                 key.SetValue("", "\"" + browser + "\" \"%1\"");
             }
@@ -35,7 +40,24 @@ namespace House.Tests
             }
             finally
             {
-                Registry.ClassesRoot.DeleteSubKeyTree("http");
+                if (created != null)
+                {
+                    Registry.ClassesRoot.DeleteSubKeyTree(created);
+                }
+                else
+                {
+                    using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(command, true))
+                    {
+                        if (before == null)
+                        {
+                            key.DeleteValue("");
+                        }
+                        else
+                        {
+                            key.SetValue("", before);
+                        }
+                    }
+                }
             }
         }
 
@@ -49,6 +71,7 @@ namespace House.Tests
             }
             Assert.Equal(expected, HouseAreaManager.DownloadDirectory);
             Assert.True(Directory.Exists(expected));
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(expected), "fktoo"), CityManager.FktongPath);
 
             HouseUserInfo user = HouseGlobal.CurrentUser;
             HouseGlobal.CurrentUser = null;

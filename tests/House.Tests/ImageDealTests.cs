@@ -51,7 +51,7 @@ namespace House.Tests
             Directory.CreateDirectory(dir);
             string large = Path.Combine(dir, "large.png");
             string small = Path.Combine(dir, "small.png");
-            Draw(1600, 1200, Color.Blue).Save(large, ImageFormat.Png);
+            Draw(1600, 400, Color.Blue).Save(large, ImageFormat.Png);
             Draw(100, 50, Color.Blue).Save(small, ImageFormat.Png);
 
             ImageDeal.SaveImage(large, Path.Combine(dir, "large.jpg"), 800, 800);
@@ -59,7 +59,7 @@ namespace House.Tests
             using (Image saved = Image.FromFile(Path.Combine(dir, "large.jpg")))
             {
                 Assert.Equal(ImageFormat.Jpeg, saved.RawFormat);
-                Assert.Equal(new Size(800, 600), saved.Size);
+                Assert.Equal(new Size(800, 200), saved.Size);
             }
             Assert.Equal(new Size(100, 50), ImageDeal.GetImageFromFile(Path.Combine(dir, "small.jpg")).Size);
             Assert.Null(ImageDeal.GetImageFromFile(Path.Combine(dir, "missing.jpg")));

@@ -41,22 +41,28 @@ namespace House.Tests
         [Fact]
         public void InitialPrunesOldLogsAndEmptiesTemp()
         {
-            string log = Path.Combine(CityManager.CurrentPath, "Log");
-            Directory.CreateDirectory(log);
-            string old = Path.Combine(log, "old.log");
-            string recent = Path.Combine(log, "recent.log");
-            File.WriteAllText(old, "old");
+            HouseUserInfo user = HouseGlobal.CurrentUser;
+            HouseGlobal.CurrentUser = new HouseUserInfo { UserName = "logger" };
+            string[] logs = { Path.Combine(CityManager.UserPath, "Log"), Path.Combine(CityManager.CurrentPath, "Log"), Path.Combine(CityManager.FktongPath, "Log") };
+            foreach (string log in logs)
+            {
+                Directory.CreateDirectory(log);
+                string old = Path.Combine(log, "old.log");
+                File.WriteAllText(old, "old");
+                // Mono takes a file's creation time from its last write.
+                File.SetCreationTime(old, DateTime.Now.AddDays(-4));
+                File.SetLastWriteTime(old, DateTime.Now.AddDays(-4));
+            }
+            string recent = Path.Combine(logs[0], "recent.log");
             File.WriteAllText(recent, "recent");
-            // Mono takes a file's creation time from its last write.
-            File.SetCreationTime(old, DateTime.Now.AddDays(-4));
-            File.SetLastWriteTime(old, DateTime.Now.AddDays(-4));
             string temp = Path.Combine(CityManager.FktongPath, "temp");
             Directory.CreateDirectory(temp);
             File.WriteAllText(Path.Combine(temp, "download.tmp"), "x");
 
             LogManager.Initial();
+            HouseGlobal.CurrentUser = user;
 
-            Assert.False(File.Exists(old));
+            Assert.All(logs, log => Assert.False(File.Exists(Path.Combine(log, "old.log"))));
             Assert.True(File.Exists(recent));
             Assert.True(Directory.Exists(temp));
             Assert.Empty(Directory.GetFileSystemEntries(temp));
