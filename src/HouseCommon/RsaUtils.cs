@@ -466,17 +466,17 @@ namespace HouseCommon {
             }
             bigInteger = RsaUtils.Create(maxDigits);
             bigInteger2 = x;
-            int num3 = (int)System.Math.Ceiling(((double)num2 / 16)) - 1;
+            int num3 = (int)System.Math.Ceiling((double)num2 / 16) - 1;
             int num4 = 0;
             while (y.GetData()[num3] < 32768L) {
                 y = RsaUtils.biShiftLeft(y, 1, maxDigits);
                 num4++;
                 num2++;
-                num3 = (int)System.Math.Ceiling(((double)num2 / 16)) - 1;
+                num3 = (int)System.Math.Ceiling((double)num2 / 16) - 1;
             }
             bigInteger2 = RsaUtils.biShiftLeft(bigInteger2, num4, maxDigits);
             num += num4;
-            int num5 = (int)System.Math.Ceiling(((double)num / 16)) - 1;
+            int num5 = (int)System.Math.Ceiling((double)num / 16) - 1;
             BigInteger bigInteger3 = RsaUtils.biMultiplyByRadixPower(y, num5 - num3, maxDigits);
             while (RsaUtils.biCompare(bigInteger2, bigInteger3) != -1) {
                 bigInteger.GetData()[num5 - num3]++;
