@@ -108,7 +108,7 @@ namespace HouseClient
         public static void OpenUrl(string url)
         {
             RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"http\shell\open\command", false);
-            string ssfDefault = key.GetValue("").ToString();
+            string ssfDefault = key == null ? string.Empty : Convert.ToString(key.GetValue(""));
             // A quoted command is cut down to the text inside its first quotes, the executable
             // path. An unquoted command is used whole as the file name.
             if (ssfDefault.Contains("\""))
@@ -116,7 +116,8 @@ namespace HouseClient
                 ssfDefault = ssfDefault.TrimStart('"');
                 ssfDefault = ssfDefault.Substring(0, ssfDefault.IndexOf('"'));
             }
-            key.Close();
+            if (key != null)
+                key.Close();
             // With no registered handler, the shell opens the url with its default association.
             if (string.IsNullOrEmpty(ssfDefault))
             {

@@ -138,6 +138,13 @@ namespace HouseClient
             {
                 image = ImageDeal.ScaleCutEx(image, maxWidth, maxHeight);
             }
+            else
+            {
+                // GetImageFromFile's copy has lost the file's format, so the image is read again
+                // with it, and SaveQuality keeps a GIF a GIF.
+                image.Dispose();
+                image = System.Drawing.Image.FromStream(new MemoryStream(File.ReadAllBytes(sourcePath)));
+            }
             // SaveQuality disposes the image, so this method never leaks it.
             SaveQuality(image, newPath, 70);
         }

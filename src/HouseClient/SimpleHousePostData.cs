@@ -213,11 +213,11 @@ namespace HouseClient
                     long length = webEx.Response.ContentLength;
                     if (length > 0)
                     {
-                        responseBytes = new byte[length];
-                        errReader.Read(responseBytes,0,responseBytes.Length);
+                        responseBytes = new System.IO.BinaryReader(errReader).ReadBytes((int)length);
                     }
                     var httpResponse = (webEx.Response as HttpWebResponse);
                     LogManager.Error("触发了WebException类型的异常,状态码:" + httpResponse.StatusCode + ",描述:" + httpResponse.StatusDescription + Environment.NewLine + ",地址:" + uploadUrl.ToString() + Environment.NewLine + ",错误:" + webEx.ToString() + Environment.NewLine);
+                    webEx.Response.Close();
                 }
                 msg = webEx.Message;
                 reTryCount ++;

@@ -17,7 +17,8 @@ namespace House.Tests
         }
 
         /// <summary>
-        /// The bytes of a database file holding one table of that name with one row.
+        /// The bytes of a database file holding one table of that name with one row, and an index
+        /// on the table in its third page.
         /// </summary>
         private static byte[] DatabaseBytes(string table)
         {
@@ -26,6 +27,7 @@ namespace House.Tests
             {
                 db.ExecuteNonQuery("create table " + table + " (name text)", null);
                 db.ExecuteNonQuery("insert into " + table + " (name) values ('" + table + " row')", null);
+                db.ExecuteNonQuery("create index " + table + "_name on " + table + " (name)", null);
             }
             byte[] bytes = File.ReadAllBytes(path);
             File.Delete(path);
@@ -129,27 +131,55 @@ namespace House.Tests
                 Assert.ThrowsAny<DbException>(() => db.ExecuteQuery("select * from house", null));
             }
 
-            // A file whose table page is overwritten, and what the batch step would leave: a
-            // rebuilt copy in repairdb/temp, here from a batch file that does nothing.
-            string name = Guid.NewGuid().ToString("N") + ".db";
-            string damaged = Path.Combine(Directory.GetCurrentDirectory(), name);
-            byte[] bytes = DatabaseBytes("house");
-            int pageSize = bytes[16] << 8 | bytes[17];
-            for (int i = pageSize; i < bytes.Length; i++)
-            {
-                bytes[i] = 0xFF;
-            }
-            File.WriteAllBytes(damaged, bytes);
-            File.WriteAllBytes(Path.Combine(root, "temp", name), DatabaseBytes("house"));
-            File.WriteAllText(Path.Combine(root, "repair.bat"), "#!/bin/sh\n");
+            // The batch step as a shell script run by the real sqlite3 shell, since the Windows
+            // command interpreter isn't here.
+            File.WriteAllText(Path.Combine(root, "repair.bat"),
+                "#!/bin/sh\ncd \"$2\"\nsqlite3 \"$3\" <repairdb/repair_1\nsqlite3 \"repairdb/temp/$4\" <repairdb/repair_2\n");
             Process.Start("chmod", "+x \"" + Path.Combine(root, "repair.bat") + "\"").WaitForExit();
 
-            using (DBOperator db = new DBOperator(damaged, true))
+            // Two users' databases of the same name, each with its index page overwritten: each is
+            // rebuilt from its own rows alone, the write is retried (through DBOperator for the
+            // first, DBOperatorV2 for the second), and the damaged original is kept beside it.
+            string name = Guid.NewGuid().ToString("N") + ".db";
+            string damaged = null;
+            foreach (string user in new[] { "one", "two" })
             {
-                Assert.Equal(1, db.ExecuteNonQuery("insert into house (name) values (@name)", new DbParameter[] { new SQLiteParameter("@name", "added") }));
-                Assert.Equal(2L, Convert.ToInt64(db.ExecuteScalar("select count(*) from house", null)));
+                damaged = Path.Combine(Directory.GetCurrentDirectory(), user, name);
+                Directory.CreateDirectory(Path.GetDirectoryName(damaged));
+                byte[] bytes = DatabaseBytes("house");
+                int pageSize = bytes[16] << 8 | bytes[17];
+                for (int i = 2 * pageSize; i < 3 * pageSize; i++)
+                {
+                    bytes[i] = 0xFF;
+                }
+                string insert = "insert into house (name) values (@name)";
+                DbParameter[] added = { new SQLiteParameter("@name", "added") };
+                if (user == "one")
+                {
+                    File.WriteAllBytes(damaged, bytes);
+                    using (DBOperator db = new DBOperator(damaged, true))
+                    {
+                        Assert.Equal(1, db.ExecuteNonQuery(insert, added));
+                    }
+                }
+                else
+                {
+                    using (DBOperatorV2 db = new DBOperatorV2(damaged, bytes, true))
+                    {
+                        Assert.Equal(1, db.ExecuteNonQuery(insert, added));
+                    }
+                }
+                using (DBOperator db = new DBOperator(damaged, true))
+                {
+                    Assert.Equal(2L, Convert.ToInt64(db.ExecuteScalar("select count(*) from house", null)));
+                }
+                Assert.Equal(bytes, File.ReadAllBytes(damaged + "_bakfile_" + DateTime.Now.ToString("yyyy_MM_dd")));
             }
-            Assert.Equal(bytes, File.ReadAllBytes(damaged + "_bakfile_" + DateTime.Now.ToString("yyyy_MM_dd")));
+
+            // A retry that throws still ends the repair, so the next error on that file is repaired.
+            Exception malformed = new Exception("database disk image is malformed");
+            Assert.Throws<InvalidOperationException>(() => RepairDBHelper.TryRepair(malformed, damaged, () => { }, () => { throw new InvalidOperationException(); }));
+            Assert.True(RepairDBHelper.TryRepair(malformed, damaged, () => { }, () => { }));
         }
     }
 }

@@ -45,7 +45,7 @@ namespace House.Tests
         }
 
         [Fact]
-        public void SavesJpegsWithinTheBox()
+        public void SavesWithinTheBoxAndKeepsGifs()
         {
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
@@ -62,6 +62,15 @@ namespace House.Tests
                 Assert.Equal(new Size(800, 200), saved.Size);
             }
             Assert.Equal(new Size(100, 50), ImageDeal.GetImageFromFile(Path.Combine(dir, "small.jpg")).Size);
+
+            // A GIF within the box stays a GIF.
+            string gif = Path.Combine(dir, "small.gif");
+            Draw(100, 50, Color.Blue).Save(gif, ImageFormat.Gif);
+            ImageDeal.SaveImage(gif, Path.Combine(dir, "saved.gif"), 800, 800);
+            using (Image saved = Image.FromFile(Path.Combine(dir, "saved.gif")))
+            {
+                Assert.Equal(ImageFormat.Gif, saved.RawFormat);
+            }
             Assert.Null(ImageDeal.GetImageFromFile(Path.Combine(dir, "missing.jpg")));
             Directory.Delete(dir, true);
         }

@@ -96,8 +96,14 @@ namespace HouseClient.Tools
                             LogManager.Error("TryRepair",ex2);
                         }
 
-                        reoperHandler.Invoke();
-                        EndRepair(dbPath);
+                        try
+                        {
+                            reoperHandler.Invoke();
+                        }
+                        finally
+                        {
+                            EndRepair(dbPath);
+                        }
                         isRepair = true;
                     }
                 }
@@ -219,11 +225,15 @@ namespace HouseClient.Tools
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.FileName = _RepairBatFilePath;
-            // For example: C: "C:\App" data\x.db x.db
-            p.StartInfo.Arguments = string.Format("{0} \"{1}\" {2} {3}", fileInfo.Directory.Root.Name[0] + ":", Directory.GetCurrentDirectory(), relatePath, fileInfo.Name);
+            // For example: C: "C:\App" "data\x.db" "x.db"
+            p.StartInfo.Arguments = string.Format("{0} \"{1}\" \"{2}\" \"{3}\"", fileInfo.Directory.Root.Name[0] + ":", Directory.GetCurrentDirectory(), relatePath, fileInfo.Name);
+            // A rebuilt copy left in temp by an earlier repair of a file of this name would take
+            // the new dump on top of its own rows.
+            File.Delete(Path.Combine(_RepairTempFolderPath, fileInfo.Name));
             p.Start();
             // No timeout; both locks stay held until the batch exits.
             p.WaitForExit();
+            p.Dispose();
         }
 
         private static void Replace(FileInfo fileInfo)
