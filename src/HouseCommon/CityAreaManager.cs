@@ -105,9 +105,10 @@ namespace HouseCommon
                                     }
                                     sb.Append(cityName + "|");
 
-                                    // The reply must decode to an array of arrays with the name at
-                                    // index 1; entries named 不限 or 其他 are left out.
-                                    ArrayList list2 = JSON.JsonDecode(result) as ArrayList;
+                                    // The reply is an array of arrays with the name at index 1, and
+                                    // any other reply gives no streets; entries named 不限 or 其他
+                                    // are left out.
+                                    ArrayList list2 = JSON.JsonDecode(result) as ArrayList ?? new ArrayList();
                                     ArrayList item;
                                     string subName;
                                     foreach (object li in list2)

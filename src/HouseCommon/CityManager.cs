@@ -622,13 +622,13 @@ namespace HouseCommon
         }
 
         /// <summary>
-        /// Linear search by Text that returns the first match; a null or empty name returns null
-        /// without touching ChildList.
+        /// Linear search by Text that returns the first match; a null or empty name, or children
+        /// never loaded, return null.
         /// </summary>
         public CityItem GetChild(string childText)
         {
             CityItem temp = null;
-            if (!String.IsNullOrEmpty(childText))
+            if (!String.IsNullOrEmpty(childText) && ChildList != null)
                 foreach (CityItem child in ChildList)
                 {
                     if (child.Text == childText)

@@ -97,8 +97,8 @@ namespace HouseCommon {
             String url = String.Empty;
             if (!string.IsNullOrEmpty(s)) {
                 if (s.IndexOf(bS, StringComparison.InvariantCultureIgnoreCase) > -1) {
-                    int startIndex = string.IsNullOrEmpty(bS) ? 0 : s.IndexOf(bS) + bS.Length;
-                    int endIndex = string.IsNullOrEmpty(eS) ? s.Length : s.IndexOf(eS, startIndex + 1, StringComparison.InvariantCultureIgnoreCase);
+                    int startIndex = string.IsNullOrEmpty(bS) ? 0 : s.IndexOf(bS, StringComparison.InvariantCultureIgnoreCase) + bS.Length;
+                    int endIndex = string.IsNullOrEmpty(eS) ? s.Length : s.IndexOf(eS, Math.Min(startIndex + 1, s.Length), StringComparison.InvariantCultureIgnoreCase);
                     if (endIndex - startIndex > 0) {
                         url = s.Substring(startIndex, endIndex - startIndex).Trim();
                     }

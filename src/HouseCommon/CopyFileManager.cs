@@ -21,6 +21,8 @@ namespace HouseCommon
             foreach (XmlNode node in ele.ChildNodes)
             {
                 cle = node as XmlElement;
+                if (cle == null)
+                    continue;
                 type = cle.GetAttribute("type");
                 folder = cle.GetAttribute("folder");
                 fileList = null;
@@ -72,8 +74,8 @@ namespace HouseCommon
                 // skipped, and existing destination files are overwritten.
                 if(!String.IsNullOrEmpty(file.Trim()))
                 {
-                    sourPath = Path.Combine(curPath, file);
-                    desName = Path.Combine(desPath, file);
+                    sourPath = Path.Combine(curPath, file.Trim());
+                    desName = Path.Combine(desPath, file.Trim());
                     if (File.Exists(sourPath) && sourPath != desName)
                     {
                         File.Copy(sourPath, desName, true);

@@ -25,6 +25,7 @@ namespace HouseCommon
                 {
                     // 默认浏览器的路径
                     string ssfDefault = ((string)key.GetValue(null, null)).Split('"')[1];
+                    key.Close();
                     if (openInNewWindow)
                     {
                         var browser = new Process { StartInfo = { FileName = ssfDefault, Arguments = url } };

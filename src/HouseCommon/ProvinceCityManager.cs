@@ -314,9 +314,9 @@ namespace HouseCommon
                         index++;
                         int end = body.IndexOf('\'', index);
                         string newUrl = body.Substring(index, end - index);
-                        // When the URL equals the stored one, nothing is downloaded and the list
-                        // is kept.
-                        if (this._getUrl != newUrl)
+                        // When the URL equals the stored one and the local file is there, nothing
+                        // is downloaded and the list is kept.
+                        if (this._getUrl != newUrl || !File.Exists(_fullPath))
                         {
                             _getUrl = newUrl;
                             body = this._getHelper.DownloadString(newUrl);

@@ -21,11 +21,13 @@ namespace HouseCommon
                 Modulus = FromHex(modulus)
             };
 
-            var rsa = new RSACryptoServiceProvider(size);
-            rsa.ImportParameters(key);
+            using (var rsa = new RSACryptoServiceProvider(size))
+            {
+                rsa.ImportParameters(key);
 
-            var buffer = rsa.Encrypt(codec.GetBytes(data), false);
-            return binl2hex(buffer);
+                var buffer = rsa.Encrypt(codec.GetBytes(data), false);
+                return binl2hex(buffer);
+            }
         }
 
         public static byte[] FromHex(string hex)

@@ -132,7 +132,7 @@ namespace HouseCommon {
             int j = 0;
             int num3 = 0;
             i = 0;
-            while (i < num2) {
+            while (i < num2 || i == 0) {
                 BigInteger bigInteger = RsaUtils.Create(maxDigits);
                 long[] data = bigInteger.GetData();
                 j = 0;
@@ -316,7 +316,7 @@ namespace HouseCommon {
 
         public static BigInteger biCopy(BigInteger bi) {
             long[] array = new long[bi.GetData().Length];
-            for (int i = 0; i < array.Length - 1; i++) {
+            for (int i = 0; i < array.Length; i++) {
                 array[i] = bi.GetData()[i];
             }
             return new BigInteger(array) {

@@ -341,7 +341,7 @@ namespace HouseCommon
             if(args!=null)
                 foreach(object o in args)
                 {
-                    str += (o.ToString() + "; ");
+                    str += (o + "; ");
                 }
 
             return str;

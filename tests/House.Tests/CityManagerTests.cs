@@ -56,9 +56,14 @@ namespace House.Tests
         [Fact]
         public void LoadReadsTheCachedListInsteadOfDownloading()
         {
+            // A lost list is downloaded again, though the config still holds its address.
+            CitySiteConfig main = CitySiteConfig.Parse(ConfigElement("site[@site='ganjiagent,ganji']"));
+            File.Delete(Citys("allcitys.dml"));
+            new ProvinceCityManager(ConfigElement("getCityUrl")).Load(main);
+            Assert.Equal(3, ((ArrayList)JSON.JsonDecode(File.ReadAllText(Citys("allcitys.dml"), Encoding.UTF8))).Count);
+
             XmlElement ele = ConfigElement("getCityUrl");
             ele.FirstChild.Value = CitySiteFixture.Site + "missing.html";
-            CitySiteConfig main = CitySiteConfig.Parse(ConfigElement("site[@site='ganjiagent,ganji']"));
             ProvinceCityManager manager = new ProvinceCityManager(ele);
             manager.Load(main);
             Assert.Equal(5, manager.GetAllCity().Count);
@@ -87,6 +92,7 @@ namespace House.Tests
             Assert.Equal("天河", copy.GetChild("天河").Text);
             Assert.Same(copy, copy.GetChild("天河").Parent);
             Assert.Null(copy.GetChild("南山"));
+            Assert.Null(copy.GetChild("天河").GetChild("石牌"));
             CityItem refreshed = new CityItem { Text = "天河", Pingyin = "tianhe", PyHead = "th" };
             refreshed.Update();
             Assert.Equal(refreshed.ToHashTable()["Refresh"], CityItem.Crate(refreshed.ToHashTable(), null).ToHashTable()["Refresh"]);

@@ -10,8 +10,9 @@ namespace House.Tests
 {
     /// <summary>
     /// Starts the stand-in city site on the port that CityConfig.xml names, lays the shipped
-    /// CityConfig.xml with copyFiles entries beside the assembly, empties fktoo/, signs in a user
-    /// of 广州 and runs CityManager.Instance.Initial() once for the whole collection.
+    /// CityConfig.xml with copyFiles entries beside the assembly, empties fktoo/ and the copy
+    /// destinations, signs in a user of 广州 and runs CityManager.Instance.Initial() once for the
+    /// whole collection.
     /// </summary>
     public class CitySiteFixture : IDisposable
     {
@@ -22,9 +23,12 @@ namespace House.Tests
         {
             string current = CityManager.CurrentPath;
             _server = CitySiteServer.Start(18765, Path.Combine(current, "citydata.txt"));
-            if (Directory.Exists(CityManager.FktongPath))
+            foreach (string folder in new[] { CityManager.FktongPath, Path.Combine(current, "copydest"), Path.Combine(current, "cutdest") })
             {
-                Directory.Delete(CityManager.FktongPath, true);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
             }
             foreach (string name in new[] { "copyme.txt", "cutme.txt", "delme.txt" })
             {
@@ -34,7 +38,7 @@ namespace House.Tests
             string text = File.ReadAllText(config, Encoding.UTF8);
             text = text.Contains("<copyFiles>") ? text : text.Replace("</config>",
                 "  <copyFiles>\r\n    <file type=\"copy\" folder=\"copydest\">copyme.txt;</file>\r\n" +
-                "    <file type=\"cut\" folder=\"cutdest\">cutme.txt</file>\r\n    <file type=\"del\">delme.txt</file>\r\n" +
+                "    <file type=\"cut\" folder=\"cutdest\">\r\n      cutme.txt\r\n    </file>\r\n    <file type=\"del\">delme.txt</file>\r\n" +
                 "  </copyFiles>\r\n</config>");
             File.WriteAllText(config, text, Encoding.UTF8);
 
