@@ -45,8 +45,8 @@ namespace HouseCommon {
             public Barrett(BigInteger m, int maxDigits) {
                 this.modulus = RsaUtils.biCopy(m);
                 this.k = RsaUtils.biHighIndex(this.modulus) + 1;
-                BigInteger bigInteger = RsaUtils.Create(maxDigits, 2 * this.k, 1);
-                this.mu = RsaUtils.biDivide(bigInteger, this.modulus, maxDigits);
+                BigInteger b2k = RsaUtils.Create(maxDigits, 2 * this.k, 1);
+                this.mu = RsaUtils.biDivide(b2k, this.modulus, maxDigits);
                 this.bkplus1 = RsaUtils.Create(maxDigits, this.k + 1, 1);
             }
         }
@@ -81,36 +81,33 @@ namespace HouseCommon {
             if (biRadixSquared == 0L) {
                 biRadixSquared = 4294967296L;
             }
-            RsaUtils.RSAKeyPair rSAKeyPair = new RsaUtils.RSAKeyPair(e, m, maxDigits);
-            char[] array = new char[((s.Length - 1) / rSAKeyPair.chunkSize + 1) * rSAKeyPair.chunkSize];
-            int num = s.Length;
+            RsaUtils.RSAKeyPair key = new RsaUtils.RSAKeyPair(e, m, maxDigits);
+            char[] chars = new char[((s.Length - 1) / key.chunkSize + 1) * key.chunkSize];
             int i = 0;
-            while (i < num) {
-                array[i] = s[i];
+            while (i < s.Length) {
+                chars[i] = s[i];
                 i++;
             }
-            while (array.Length % rSAKeyPair.chunkSize != 0) {
-                array[i++] = '\0';
+            while (chars.Length % key.chunkSize != 0) {
+                chars[i++] = '\0';
             }
-            int num2 = array.Length;
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             int j = 0;
-            int num3 = 0;
+            int k = 0;
             i = 0;
-            while (i < num2) {
-                BigInteger bigInteger = RsaUtils.Create(maxDigits);
-                long[] data = bigInteger.GetData();
+            while (i < chars.Length) {
+                BigInteger block = RsaUtils.Create(maxDigits);
+                long[] data = block.GetData();
                 j = 0;
-                num3 = i;
-                while (num3 < i + rSAKeyPair.chunkSize) {
-                    data[j] = (long)((int)array[num3++]);
-                    data[j] += (long)((int)array[num3++] << 8);
+                k = i;
+                while (k < i + key.chunkSize) {
+                    data[j] = chars[k++];
+                    data[j] += chars[k++] << 8;
                     j++;
                 }
-                BigInteger bi = RsaUtils.modPow(bigInteger, rSAKeyPair.e, maxDigits, rSAKeyPair);
-                string value = RsaUtils.biToHex(bi);
-                stringBuilder.Append(value + " ");
-                i += rSAKeyPair.chunkSize;
+                BigInteger crypt = RsaUtils.modPow(block, key.e, maxDigits, key);
+                stringBuilder.Append(RsaUtils.biToHex(crypt) + " ");
+                i += key.chunkSize;
             }
             return stringBuilder.ToString().Substring(0, stringBuilder.Length - 1);
         }
@@ -119,85 +116,82 @@ namespace HouseCommon {
             if (biRadixSquared == 0L) {
                 biRadixSquared = 4294967296L;
             }
-            RsaUtils.RSAKeyPair rSAKeyPair = new RsaUtils.RSAKeyPair(e, m, maxDigits, 1);
-            char[] array = new char[s.Length];
-            int num = s.Length;
+            RsaUtils.RSAKeyPair key = new RsaUtils.RSAKeyPair(e, m, maxDigits, 1);
+            char[] chars = new char[s.Length];
             int i = 0;
-            while (i < num) {
-                array[i] = s[i];
+            while (i < s.Length) {
+                chars[i] = s[i];
                 i++;
             }
-            int num2 = array.Length;
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             int j = 0;
-            int num3 = 0;
+            int pos = 0;
             i = 0;
-            while (i < num2 || i == 0) {
-                BigInteger bigInteger = RsaUtils.Create(maxDigits);
-                long[] data = bigInteger.GetData();
+            while (i < chars.Length || i == 0) {
+                BigInteger block = RsaUtils.Create(maxDigits);
+                long[] data = block.GetData();
                 j = 0;
-                int num4 = (i + rSAKeyPair.chunkSize > num2) ? num2 % rSAKeyPair.chunkSize : rSAKeyPair.chunkSize;
-                long[] array2 = new long[rSAKeyPair.digitSize];
-                for (int k = 0; k < num4; k++) {
-                    array2[k] = (long)((int)array[i + num4 - 1 - k]);
+                int textLength = (i + key.chunkSize > chars.Length) ? chars.Length % key.chunkSize : key.chunkSize;
+                long[] padded = new long[key.digitSize];
+                for (int k = 0; k < textLength; k++) {
+                    padded[k] = chars[i + textLength - 1 - k];
                 }
-                array2[num4] = 0L;
-                int num5 = System.Math.Max(8, rSAKeyPair.digitSize - 3 - num4);
+                padded[textLength] = 0L;
+                int paddingLength = System.Math.Max(8, key.digitSize - 3 - textLength);
                 System.Security.Cryptography.RandomNumberGenerator random = System.Security.Cryptography.RandomNumberGenerator.Create();
                 byte[] randomByte = new byte[1];
-                for (int k = 0; k < num5; k++) {
+                for (int k = 0; k < paddingLength; k++) {
                     do {
                         random.GetBytes(randomByte);
                     } while (randomByte[0] == 0 || randomByte[0] == 255);
-                    array2[num4 + 1 + k] = (long)randomByte[0];
+                    padded[textLength + 1 + k] = randomByte[0];
                 }
-                array2[rSAKeyPair.digitSize - 2] = 2L;
-                array2[rSAKeyPair.digitSize - 1] = 0L;
-                num3 = 0;
-                while (num3 < rSAKeyPair.digitSize) {
-                    bigInteger.GetData()[j] = array2[num3++];
-                    bigInteger.GetData()[j] += array2[num3++] << 8;
+                padded[key.digitSize - 2] = 2L;
+                padded[key.digitSize - 1] = 0L;
+                pos = 0;
+                while (pos < key.digitSize) {
+                    data[j] = padded[pos++];
+                    data[j] += padded[pos++] << 8;
                     j++;
                 }
-                BigInteger bi = RsaUtils.modPow(bigInteger, rSAKeyPair.e, maxDigits, rSAKeyPair);
-                string value = RsaUtils.biToHex(bi);
-                stringBuilder.Append(value + " ");
-                i += rSAKeyPair.chunkSize;
+                BigInteger crypt = RsaUtils.modPow(block, key.e, maxDigits, key);
+                stringBuilder.Append(RsaUtils.biToHex(crypt) + " ");
+                i += key.chunkSize;
             }
             return stringBuilder.ToString().Substring(0, stringBuilder.Length - 1);
         }
 
         public static BigInteger biMultiply(BigInteger x, BigInteger y, int maxDigits) {
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            int num = RsaUtils.biHighIndex(x);
-            int num2 = RsaUtils.biHighIndex(y);
-            long[] data = bigInteger.GetData();
-            for (int i = 0; i <= num2; i++) {
-                long num3 = 0L;
-                int num4 = i;
-                for (int j = 0; j <= num; j++) {
-                    long num5 = data[num4] + x.GetData()[j] * y.GetData()[i] + num3;
-                    data[num4] = (num5 & 65535L);
-                    num3 = (num5 >> 16);
-                    num4++;
+            BigInteger result = RsaUtils.Create(maxDigits);
+            int xHigh = RsaUtils.biHighIndex(x);
+            int yHigh = RsaUtils.biHighIndex(y);
+            long[] data = result.GetData();
+            for (int i = 0; i <= yHigh; i++) {
+                long carry = 0L;
+                int k = i;
+                for (int j = 0; j <= xHigh; j++) {
+                    long sum = data[k] + x.GetData()[j] * y.GetData()[i] + carry;
+                    data[k] = sum & maxDigitVal;
+                    carry = sum >> biRadixBits;
+                    k++;
                 }
-                if (i + num + 1 < data.Length) {
-                    data[i + num + 1] = num3;
+                if (i + xHigh + 1 < data.Length) {
+                    data[i + xHigh + 1] = carry;
                 }
             }
-            bigInteger.isNeg = (x.isNeg != y.isNeg);
-            return bigInteger;
+            result.isNeg = (x.isNeg != y.isNeg);
+            return result;
         }
 
         public static BigInteger multiplyMod(BigInteger x, BigInteger y, int maxDigits, RsaUtils.RSAKeyPair key) {
-            BigInteger bigInteger = RsaUtils.biMultiply(x, y, maxDigits);
-            return RsaUtils.modulo(bigInteger, maxDigits, key);
+            BigInteger product = RsaUtils.biMultiply(x, y, maxDigits);
+            return RsaUtils.modulo(product, maxDigits, key);
         }
 
         public static BigInteger biDivideByRadixPower(BigInteger x, int n, int maxDigits) {
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            RsaUtils.arrayCopy(x.GetData(), n, bigInteger.GetData(), 0, bigInteger.GetData().Length - n);
-            return bigInteger;
+            BigInteger result = RsaUtils.Create(maxDigits);
+            RsaUtils.arrayCopy(x.GetData(), n, result.GetData(), 0, result.GetData().Length - n);
+            return result;
         }
 
         public static BigInteger biAdd(BigInteger x, BigInteger y, int maxDigits) {
@@ -207,68 +201,65 @@ namespace HouseCommon {
                 result = RsaUtils.biSubtract(x, y, maxDigits);
                 y.isNeg = !y.isNeg;
             } else {
-                BigInteger bigInteger = RsaUtils.Create(maxDigits);
-                int num = 0;
+                result = RsaUtils.Create(maxDigits);
+                int carry = 0;
                 for (int i = 0; i < x.GetData().Length; i++) {
-                    long num2 = x.GetData()[i] + y.GetData()[i] + num;
-                    bigInteger.GetData()[i] = num2 % 65536L;
-                    num = RsaUtils.Number(num2 >= 65536L);
+                    long sum = x.GetData()[i] + y.GetData()[i] + carry;
+                    result.GetData()[i] = sum % biRadix;
+                    carry = RsaUtils.Number(sum >= biRadix);
                 }
-                bigInteger.isNeg = x.isNeg;
-                result = bigInteger;
+                result.isNeg = x.isNeg;
             }
             return result;
         }
 
         public static BigInteger biModuloByRadixPower(BigInteger x, int n, int maxDigits) {
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            RsaUtils.arrayCopy(x.GetData(), 0, bigInteger.GetData(), 0, n);
-            return bigInteger;
+            BigInteger result = RsaUtils.Create(maxDigits);
+            RsaUtils.arrayCopy(x.GetData(), 0, result.GetData(), 0, n);
+            return result;
         }
 
         public static BigInteger modulo(BigInteger x, int maxDigits, RsaUtils.RSAKeyPair key) {
-            BigInteger bi = RsaUtils.biDivideByRadixPower(x, key.barrett.k - 1, maxDigits);
-            BigInteger bi2 = RsaUtils.biMultiply(bi, key.barrett.mu, maxDigits);
-            BigInteger bi3 = RsaUtils.biDivideByRadixPower(bi2, key.barrett.k + 1, maxDigits);
-            BigInteger bi4 = RsaUtils.biModuloByRadixPower(x, key.barrett.k + 1, maxDigits);
-            BigInteger bi5 = RsaUtils.biMultiply(bi3, key.barrett.modulus, maxDigits);
-            BigInteger bi6 = RsaUtils.biModuloByRadixPower(bi5, key.barrett.k + 1, maxDigits);
-            BigInteger bigInteger = RsaUtils.biSubtract(bi4, bi6, maxDigits);
-            if (bigInteger.isNeg) {
-                bigInteger = RsaUtils.biAdd(bigInteger, key.barrett.bkplus1, maxDigits);
+            BigInteger q1 = RsaUtils.biDivideByRadixPower(x, key.barrett.k - 1, maxDigits);
+            BigInteger q2 = RsaUtils.biMultiply(q1, key.barrett.mu, maxDigits);
+            BigInteger q3 = RsaUtils.biDivideByRadixPower(q2, key.barrett.k + 1, maxDigits);
+            BigInteger r1 = RsaUtils.biModuloByRadixPower(x, key.barrett.k + 1, maxDigits);
+            BigInteger r2term = RsaUtils.biMultiply(q3, key.barrett.modulus, maxDigits);
+            BigInteger r2 = RsaUtils.biModuloByRadixPower(r2term, key.barrett.k + 1, maxDigits);
+            BigInteger r = RsaUtils.biSubtract(r1, r2, maxDigits);
+            if (r.isNeg) {
+                r = RsaUtils.biAdd(r, key.barrett.bkplus1, maxDigits);
             }
-            bool flag = RsaUtils.biCompare(bigInteger, key.barrett.modulus) >= 0;
-            while (flag) {
-                bigInteger = RsaUtils.biSubtract(bigInteger, key.barrett.modulus, maxDigits);
-                flag = (RsaUtils.biCompare(bigInteger, key.barrett.modulus) >= 0);
+            while (RsaUtils.biCompare(r, key.barrett.modulus) >= 0) {
+                r = RsaUtils.biSubtract(r, key.barrett.modulus, maxDigits);
             }
-            return bigInteger;
+            return r;
         }
 
         public static BigInteger modPow(BigInteger x, BigInteger y, int maxDigits, RsaUtils.RSAKeyPair key) {
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            bigInteger.GetData()[0] = 1L;
-            BigInteger x2 = x;
-            BigInteger y2 = y;
+            BigInteger result = RsaUtils.Create(maxDigits);
+            result.GetData()[0] = 1L;
+            BigInteger square = x;
+            BigInteger exponent = y;
             while (true) {
-                if ((y2.GetData()[0] & 1L) != 0L) {
-                    bigInteger = RsaUtils.multiplyMod(bigInteger, x2, maxDigits, key);
+                if ((exponent.GetData()[0] & 1L) != 0L) {
+                    result = RsaUtils.multiplyMod(result, square, maxDigits, key);
                 }
-                y2 = RsaUtils.biShiftRight(y2, 1, maxDigits);
-                if (y2.GetData()[0] == 0L) {
-                    if (RsaUtils.biHighIndex(y2) == 0) {
+                exponent = RsaUtils.biShiftRight(exponent, 1, maxDigits);
+                if (exponent.GetData()[0] == 0L) {
+                    if (RsaUtils.biHighIndex(exponent) == 0) {
                         break;
                     }
                 }
-                x2 = RsaUtils.multiplyMod(x2, x2, maxDigits, key);
+                square = RsaUtils.multiplyMod(square, square, maxDigits, key);
             }
-            return bigInteger;
+            return result;
         }
 
         public static BigInteger Create(int maxDigits, int index, byte value) {
-            long[] array = new long[maxDigits];
-            BigInteger result = new BigInteger(array);
-            array[index] = (long)value;
+            long[] data = new long[maxDigits];
+            BigInteger result = new BigInteger(data);
+            data[index] = value;
             return result;
         }
 
@@ -290,10 +281,9 @@ namespace HouseCommon {
         }
 
         public static string digitToHex(long n) {
-            int num = 15;
             string text = "";
             for (int i = 0; i < 4; i++) {
-                text += RsaUtils.hexToChar[(int)(n & (long)num)];
+                text += RsaUtils.hexToChar[(int)(n & 15)];
                 n >>= 4;
             }
             return RsaUtils.reverseStr(text);
@@ -305,83 +295,75 @@ namespace HouseCommon {
 
         public static int biHighIndex(BigInteger x) {
             long[] data = x.GetData();
-            int num;
-            for (num = data.Length - 1; num > 0; num--) {
-                if (data[num] != 0L) {
+            int index;
+            for (index = data.Length - 1; index > 0; index--) {
+                if (data[index] != 0L) {
                     break;
                 }
             }
-            return num;
+            return index;
         }
 
         public static BigInteger biCopy(BigInteger bi) {
-            long[] array = new long[bi.GetData().Length];
-            for (int i = 0; i < array.Length; i++) {
-                array[i] = bi.GetData()[i];
+            long[] data = new long[bi.GetData().Length];
+            for (int i = 0; i < data.Length; i++) {
+                data[i] = bi.GetData()[i];
             }
-            return new BigInteger(array) {
+            return new BigInteger(data) {
                 isNeg = bi.isNeg
             };
         }
 
         public static int biNumBits(BigInteger x) {
-            int num = RsaUtils.biHighIndex(x);
-            long num2 = x.GetData()[num];
-            int num3 = (num + 1) * 16;
-            int i = num3;
-            while (i > num3 - 16) {
-                if ((num2 & 32768L) != 0L) {
+            int high = RsaUtils.biHighIndex(x);
+            long digit = x.GetData()[high];
+            int maxBits = (high + 1) * bitsPerDigit;
+            int i = maxBits;
+            while (i > maxBits - bitsPerDigit) {
+                if ((digit & 32768L) != 0L) {
                     break;
                 }
-                num2 <<= 1;
+                digit <<= 1;
                 i--;
             }
             return i;
         }
 
         public static void arrayCopy(long[] src, int srcStart, long[] dest, int destStart, int n) {
-            int num = System.Math.Min(srcStart + n, src.Length);
+            int srcEnd = System.Math.Min(srcStart + n, src.Length);
             int i = srcStart;
-            int num2 = destStart;
-            while (i < num) {
-                dest[num2++] = src[i++];
+            int j = destStart;
+            while (i < srcEnd) {
+                dest[j++] = src[i++];
             }
         }
 
         public static BigInteger biShiftLeft(BigInteger x, int n, int maxDigits) {
-            int num = (int)System.Math.Floor((double)((float)n / 16f));
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            RsaUtils.arrayCopy(x.GetData(), 0, bigInteger.GetData(), num, bigInteger.GetData().Length - num);
-            int num2 = n % 16;
-            int num3 = 16 - num2;
-            int i = 0;
-            int num4 = 0;
-            i = bigInteger.GetData().Length - 1;
-            num4 = i - 1;
+            int digitCount = (int)System.Math.Floor((double)n / bitsPerDigit);
+            BigInteger result = RsaUtils.Create(maxDigits);
+            RsaUtils.arrayCopy(x.GetData(), 0, result.GetData(), digitCount, result.GetData().Length - digitCount);
+            int bits = n % bitsPerDigit;
+            int rightBits = bitsPerDigit - bits;
+            int i = result.GetData().Length - 1;
+            int j = i - 1;
             while (i > 0) {
-                bigInteger.GetData()[i] = ((bigInteger.GetData()[i] << num2 & 65535L) | (bigInteger.GetData()[num4] & (long)RsaUtils.highBitMasks[num2]) >> num3);
+                result.GetData()[i] = ((result.GetData()[i] << bits & maxDigitVal) | (result.GetData()[j] & RsaUtils.highBitMasks[bits]) >> rightBits);
                 i--;
-                num4--;
+                j--;
             }
-            bigInteger.GetData()[0] = (bigInteger.GetData()[i] << num2 & 65535L);
-            bigInteger.isNeg = x.isNeg;
-            return bigInteger;
+            result.GetData()[0] = (result.GetData()[i] << bits & maxDigitVal);
+            result.isNeg = x.isNeg;
+            return result;
         }
 
         public static BigInteger biMultiplyByRadixPower(BigInteger x, int n, int maxDigits) {
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            RsaUtils.arrayCopy(x.GetData(), 0, bigInteger.GetData(), n, bigInteger.GetData().Length - n);
-            return bigInteger;
+            BigInteger result = RsaUtils.Create(maxDigits);
+            RsaUtils.arrayCopy(x.GetData(), 0, result.GetData(), n, result.GetData().Length - n);
+            return result;
         }
 
         public static int Number(bool b) {
-            int result;
-            if (b) {
-                result = 1;
-            } else {
-                result = 0;
-            }
-            return result;
+            return b ? 1 : 0;
         }
 
         public static int biCompare(BigInteger x, BigInteger y) {
@@ -394,34 +376,34 @@ namespace HouseCommon {
         }
 
         public static BigInteger biSubtract(BigInteger x, BigInteger y, int maxDigits) {
-            BigInteger bigInteger = null;
+            BigInteger result = null;
             if (x.isNeg != y.isNeg) {
                 y.isNeg = !y.isNeg;
-                bigInteger = RsaUtils.biAdd(x, y, maxDigits);
+                result = RsaUtils.biAdd(x, y, maxDigits);
                 y.isNeg = !y.isNeg;
             } else {
-                bigInteger = RsaUtils.Create(maxDigits);
-                int num = 0;
+                result = RsaUtils.Create(maxDigits);
+                int borrow = 0;
                 for (int i = 0; i < x.GetData().Length; i++) {
-                    int num2 = (int)x.GetData()[i] - (int)y.GetData()[i] + num;
-                    bigInteger.GetData()[i] = (long)(num2 % 65536);
-                    if (bigInteger.GetData()[i] < 0L)
-                        bigInteger.GetData()[i] += 65536L;
-                    num = -RsaUtils.Number(num2 < 0);
+                    int diff = (int)x.GetData()[i] - (int)y.GetData()[i] + borrow;
+                    result.GetData()[i] = diff % biRadix;
+                    if (result.GetData()[i] < 0L)
+                        result.GetData()[i] += biRadix;
+                    borrow = -RsaUtils.Number(diff < 0);
                 }
-                bigInteger.isNeg = (num == -1) ? !x.isNeg : x.isNeg;
-                if (num == -1) {
-                    num = 0;
+                result.isNeg = (borrow == -1) ? !x.isNeg : x.isNeg;
+                if (borrow == -1) {
+                    borrow = 0;
                     for (int i = 0; i < x.GetData().Length; i++) {
-                        int num2 = -(int)bigInteger.GetData()[i] + num;
-                        bigInteger.GetData()[i] = (long)(num2 % 65536);
-                        if (bigInteger.GetData()[i] < 0L)
-                            bigInteger.GetData()[i] += 65536L;
-                        num = -RsaUtils.Number(num2 < 0);
+                        int diff = -(int)result.GetData()[i] + borrow;
+                        result.GetData()[i] = diff % biRadix;
+                        if (result.GetData()[i] < 0L)
+                            result.GetData()[i] += biRadix;
+                        borrow = -RsaUtils.Number(diff < 0);
                     }
                 }
             }
-            return bigInteger;
+            return result;
         }
 
         public static BigInteger biDivide(BigInteger x, BigInteger y, int maxDigits) {
@@ -441,156 +423,149 @@ namespace HouseCommon {
         }
 
         public static BigInteger[] biDivideModulo(BigInteger x, BigInteger y, int maxDigits) {
-            int num = RsaUtils.biNumBits(x);
-            int num2 = RsaUtils.biNumBits(y);
+            int xBits = RsaUtils.biNumBits(x);
+            int yBits = RsaUtils.biNumBits(y);
             bool isNeg = y.isNeg;
-            BigInteger bigInteger;
-            BigInteger bigInteger2;
-            if (num < num2) {
+            BigInteger quotient;
+            BigInteger remainder;
+            if (xBits < yBits) {
                 if (x.isNeg) {
-                    bigInteger = RsaUtils.biCopy(RsaUtils.bigOne(maxDigits));
-                    bigInteger.isNeg = !y.isNeg;
+                    quotient = RsaUtils.biCopy(RsaUtils.bigOne(maxDigits));
+                    quotient.isNeg = !y.isNeg;
                     x.isNeg = false;
                     y.isNeg = false;
-                    bigInteger2 = RsaUtils.biSubtract(y, x, maxDigits);
+                    remainder = RsaUtils.biSubtract(y, x, maxDigits);
                     x.isNeg = true;
                     y.isNeg = isNeg;
                 } else {
-                    bigInteger = RsaUtils.Create(maxDigits);
-                    bigInteger2 = RsaUtils.biCopy(x);
+                    quotient = RsaUtils.Create(maxDigits);
+                    remainder = RsaUtils.biCopy(x);
                 }
                 return new BigInteger[]{
-					bigInteger, 
-					bigInteger2
+					quotient, 
+					remainder
 				};
             }
-            bigInteger = RsaUtils.Create(maxDigits);
-            bigInteger2 = x;
-            int num3 = (int)System.Math.Ceiling((double)num2 / 16) - 1;
-            int num4 = 0;
-            while (y.GetData()[num3] < 32768L) {
+            quotient = RsaUtils.Create(maxDigits);
+            remainder = x;
+            int yTop = (int)System.Math.Ceiling((double)yBits / bitsPerDigit) - 1;
+            int shift = 0;
+            while (y.GetData()[yTop] < 32768L) {
                 y = RsaUtils.biShiftLeft(y, 1, maxDigits);
-                num4++;
-                num2++;
-                num3 = (int)System.Math.Ceiling((double)num2 / 16) - 1;
+                shift++;
+                yBits++;
+                yTop = (int)System.Math.Ceiling((double)yBits / bitsPerDigit) - 1;
             }
-            bigInteger2 = RsaUtils.biShiftLeft(bigInteger2, num4, maxDigits);
-            num += num4;
-            int num5 = (int)System.Math.Ceiling((double)num / 16) - 1;
-            BigInteger bigInteger3 = RsaUtils.biMultiplyByRadixPower(y, num5 - num3, maxDigits);
-            while (RsaUtils.biCompare(bigInteger2, bigInteger3) != -1) {
-                bigInteger.GetData()[num5 - num3]++;
-                bigInteger2 = RsaUtils.biSubtract(bigInteger2, bigInteger3, maxDigits);
+            remainder = RsaUtils.biShiftLeft(remainder, shift, maxDigits);
+            xBits += shift;
+            int xTop = (int)System.Math.Ceiling((double)xBits / bitsPerDigit) - 1;
+            BigInteger shiftedY = RsaUtils.biMultiplyByRadixPower(y, xTop - yTop, maxDigits);
+            while (RsaUtils.biCompare(remainder, shiftedY) != -1) {
+                quotient.GetData()[xTop - yTop]++;
+                remainder = RsaUtils.biSubtract(remainder, shiftedY, maxDigits);
             }
-            for (int i = num5; i > num3; i--) {
-                long num6 = (i >= bigInteger2.GetData().Length) ? 0L : bigInteger2.GetData()[i];
-                long num7 = (i - 1 >= bigInteger2.GetData().Length) ? 0L : bigInteger2.GetData()[i - 1];
-                long num8 = (i - 2 >= bigInteger2.GetData().Length) ? 0L : bigInteger2.GetData()[i - 2];
-                long num9 = (num3 >= y.GetData().Length) ? 0L : y.GetData()[num3];
-                long num10 = (num3 - 1 >= y.GetData().Length) ? 0L : y.GetData()[num3 - 1];
-                if (num6 == num9) {
-                    bigInteger.GetData()[i - num3 - 1] = 65535L;
+            for (int i = xTop; i > yTop; i--) {
+                long ri = (i >= remainder.GetData().Length) ? 0L : remainder.GetData()[i];
+                long ri1 = (i - 1 >= remainder.GetData().Length) ? 0L : remainder.GetData()[i - 1];
+                long ri2 = (i - 2 >= remainder.GetData().Length) ? 0L : remainder.GetData()[i - 2];
+                long yt = (yTop >= y.GetData().Length) ? 0L : y.GetData()[yTop];
+                long yt1 = (yTop - 1 >= y.GetData().Length) ? 0L : y.GetData()[yTop - 1];
+                if (ri == yt) {
+                    quotient.GetData()[i - yTop - 1] = maxDigitVal;
                 } else {
-                    bigInteger.GetData()[i - num3 - 1] = (long)System.Math.Floor((double)(num6 * 65536L + num7) / (double)num9);
+                    quotient.GetData()[i - yTop - 1] = (long)System.Math.Floor((double)(ri * biRadix + ri1) / yt);
                 }
-                long num11 = bigInteger.GetData()[i - num3 - 1] * (num9 * 65536L + num10);
-                long num12 = num6 * RsaUtils.biRadixSquared + (num7 * 65536L + num8);
-                while (num11 > num12) {
-                    bigInteger.GetData()[i - num3 - 1] -= 1L;
-                    num11 = bigInteger.GetData()[i - num3 - 1] * (num9 * 65536L + num10);
-                    num12 = num6 * 65536L * 65536L + (num7 * 65536L + num8);
+                long estimate = quotient.GetData()[i - yTop - 1] * (yt * biRadix + yt1);
+                long top = ri * RsaUtils.biRadixSquared + (ri1 * biRadix + ri2);
+                while (estimate > top) {
+                    quotient.GetData()[i - yTop - 1] -= 1L;
+                    estimate = quotient.GetData()[i - yTop - 1] * (yt * biRadix + yt1);
+                    top = ri * biRadix * biRadix + (ri1 * biRadix + ri2);
                 }
-                bigInteger3 = RsaUtils.biMultiplyByRadixPower(y, i - num3 - 1, maxDigits);
-                bigInteger2 = RsaUtils.biSubtract(bigInteger2, RsaUtils.biMultiplyDigit(bigInteger3, bigInteger.GetData()[i - num3 - 1], maxDigits), maxDigits);
-                if (bigInteger2.isNeg) {
-                    bigInteger2 = RsaUtils.biAdd(bigInteger2, bigInteger3, maxDigits);
-                    bigInteger.GetData()[i - num3 - 1] -= 1L;
+                shiftedY = RsaUtils.biMultiplyByRadixPower(y, i - yTop - 1, maxDigits);
+                remainder = RsaUtils.biSubtract(remainder, RsaUtils.biMultiplyDigit(shiftedY, quotient.GetData()[i - yTop - 1], maxDigits), maxDigits);
+                if (remainder.isNeg) {
+                    remainder = RsaUtils.biAdd(remainder, shiftedY, maxDigits);
+                    quotient.GetData()[i - yTop - 1] -= 1L;
                 }
             }
-            bigInteger2 = RsaUtils.biShiftRight(bigInteger2, num4, maxDigits);
-            bigInteger.isNeg = (x.isNeg != isNeg);
+            remainder = RsaUtils.biShiftRight(remainder, shift, maxDigits);
+            quotient.isNeg = (x.isNeg != isNeg);
             if (x.isNeg) {
                 if (isNeg) {
-                    bigInteger = RsaUtils.biAdd(bigInteger, RsaUtils.bigOne(maxDigits), maxDigits);
+                    quotient = RsaUtils.biAdd(quotient, RsaUtils.bigOne(maxDigits), maxDigits);
                 } else {
-                    bigInteger = RsaUtils.biSubtract(bigInteger, RsaUtils.bigOne(maxDigits), maxDigits);
+                    quotient = RsaUtils.biSubtract(quotient, RsaUtils.bigOne(maxDigits), maxDigits);
                 }
-                y = RsaUtils.biShiftRight(y, num4, maxDigits);
-                bigInteger2 = RsaUtils.biSubtract(y, bigInteger2, maxDigits);
+                y = RsaUtils.biShiftRight(y, shift, maxDigits);
+                remainder = RsaUtils.biSubtract(y, remainder, maxDigits);
             }
-            if (bigInteger2.GetData()[0] == 0L && biHighIndex(bigInteger2) == 0)
-                bigInteger2.isNeg = false;
+            if (remainder.GetData()[0] == 0L && biHighIndex(remainder) == 0)
+                remainder.isNeg = false;
             return new BigInteger[]{
-				bigInteger, 
-				bigInteger2
+				quotient, 
+				remainder
 			};
         }
 
         public static BigInteger biShiftRight(BigInteger x, int n, int maxDigits) {
-            int num = (int)System.Math.Floor((double)((float)n / 16f));
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            RsaUtils.arrayCopy(x.GetData(), num, bigInteger.GetData(), 0, x.GetData().Length - num);
-            int num2 = n % 16;
-            int num3 = 16 - num2;
+            int digitCount = (int)System.Math.Floor((double)n / bitsPerDigit);
+            BigInteger result = RsaUtils.Create(maxDigits);
+            RsaUtils.arrayCopy(x.GetData(), digitCount, result.GetData(), 0, x.GetData().Length - digitCount);
+            int bits = n % bitsPerDigit;
+            int leftBits = bitsPerDigit - bits;
             int i = 0;
-            int num4 = i + 1;
-            while (i < bigInteger.GetData().Length - 1) {
-                bigInteger.GetData()[i] = (bigInteger.GetData()[i] >> num2 | (bigInteger.GetData()[num4] & (long)RsaUtils.lowBitMasks[num2]) << num3);
+            int j = i + 1;
+            while (i < result.GetData().Length - 1) {
+                result.GetData()[i] = (result.GetData()[i] >> bits | (result.GetData()[j] & RsaUtils.lowBitMasks[bits]) << leftBits);
                 i++;
-                num4++;
+                j++;
             }
-            bigInteger.GetData()[bigInteger.GetData().Length - 1] >>= num2;
-            bigInteger.isNeg = x.isNeg;
-            return bigInteger;
+            result.GetData()[result.GetData().Length - 1] >>= bits;
+            result.isNeg = x.isNeg;
+            return result;
         }
 
         public static BigInteger biMultiplyDigit(BigInteger x, long y, int maxDigits) {
-            BigInteger bigInteger = RsaUtils.Create(maxDigits);
-            int num = RsaUtils.biHighIndex(x);
-            long num2 = 0L;
-            for (int i = 0; i <= num; i++) {
-                long num3 = bigInteger.GetData()[i] + x.GetData()[i] * y + num2;
-                bigInteger.GetData()[i] = (num3 & 65535L);
-                num2 = num3 >> 16;
+            BigInteger result = RsaUtils.Create(maxDigits);
+            int high = RsaUtils.biHighIndex(x);
+            long carry = 0L;
+            for (int i = 0; i <= high; i++) {
+                long sum = result.GetData()[i] + x.GetData()[i] * y + carry;
+                result.GetData()[i] = sum & maxDigitVal;
+                carry = sum >> biRadixBits;
             }
-            bigInteger.GetData()[1 + num] = num2;
-            return bigInteger;
+            result.GetData()[1 + high] = carry;
+            return result;
         }
 
         public static BigInteger Create(string s, int maxDigits) {
-            long[] array = new long[maxDigits];
-            int num = s.Length;
-            int i = num;
-            int num2 = 0;
+            long[] data = new long[maxDigits];
+            int i = s.Length;
+            int j = 0;
             while (i > 0) {
-                array[num2] = (long)RsaUtils.hexToDigit(s.Substring(System.Math.Max(i - 4, 0), System.Math.Min(i, 4)));
+                data[j] = RsaUtils.hexToDigit(s.Substring(System.Math.Max(i - 4, 0), System.Math.Min(i, 4)));
                 i -= 4;
-                num2++;
+                j++;
             }
-            return new BigInteger(array);
+            return new BigInteger(data);
         }
 
         public static int hexToDigit(string s) {
-            int num = 0;
-            int num2 = System.Math.Min(s.Length, 4);
-            for (int i = 0; i < num2; i++) {
-                num <<= 4;
-                num |= RsaUtils.charToHex(s[i]);
+            int result = 0;
+            int length = System.Math.Min(s.Length, 4);
+            for (int i = 0; i < length; i++) {
+                result <<= 4;
+                result |= RsaUtils.charToHex(s[i]);
             }
-            return num;
+            return result;
         }
 
         public static int charToHex(char c) {
-            int num = 48;
-            int num2 = num + 9;
-            int num3 = 97;
-            int num4 = num3 + 25;
-            int num5 = 65;
-            int num6 = 90;
             return 
-				(c >= num && c <= num2) ? (c - num) : (
-					(c >= num5 && c <= num6) ? (10 + c - num5) : (
-						(c >= num3 && c <= num4) ? (10 + c - num3) : 0
+				(c >= '0' && c <= '9') ? (c - '0') : (
+					(c >= 'A' && c <= 'Z') ? (10 + c - 'A') : (
+						(c >= 'a' && c <= 'z') ? (10 + c - 'a') : 0
 					)
 				);
         }
