@@ -42,9 +42,9 @@ namespace HouseClient.Tools
                 {
                     // Synchronous=Off skips waiting for disk flushes, so a crash can lose recent
                     // writes.
-                    const string str = "Data Source={0};Compress=True;Synchronous=Off;UTF8Encoding=True;Version=3;";
-                    string vStr = string.Format(str, this.databasePath);
-                    conn = new SQLiteConnection(vStr);
+                    const string connStr = "Data Source={0};Compress=True;Synchronous=Off;UTF8Encoding=True;Version=3;";
+                    string realConnStr = string.Format(connStr, this.databasePath);
+                    conn = new SQLiteConnection(realConnStr);
                     this.conn.Open();
                 }
             }
@@ -79,10 +79,10 @@ namespace HouseClient.Tools
             {
                 DataSet set = new DataSet();
 
-                var vOper = new SQLiteDataAdapter(sql, conn as SQLiteConnection);
+                var da = new SQLiteDataAdapter(sql, conn as SQLiteConnection);
                 if (parameters != null)
-                    vOper.SelectCommand.Parameters.AddRange(parameters);
-                vOper.Fill(set);
+                    da.SelectCommand.Parameters.AddRange(parameters);
+                da.Fill(set);
 
                 return set;
             }
@@ -104,16 +104,16 @@ namespace HouseClient.Tools
             }
             try
             {
-                object obj2 = null;
+                object result = null;
                 using (DbCommand cmd = new SQLiteCommand())
                 {
                     cmd.CommandText = sql;
                     cmd.Connection = this.conn;
                     if (parameters != null)
                         cmd.Parameters.AddRange(parameters);
-                    obj2 = cmd.ExecuteScalar();
+                    result = cmd.ExecuteScalar();
                 }
-                return obj2;
+                return result;
             }
             finally
             {
@@ -132,16 +132,16 @@ namespace HouseClient.Tools
             }
             try
             {
-                int num = 0;
+                int result = 0;
                 using (DbCommand cmd = new SQLiteCommand())
                 {
                     cmd.CommandText = sql;
                     cmd.Connection = this.conn;
                     if (parameters != null)
                         cmd.Parameters.AddRange(parameters);
-                    num = cmd.ExecuteNonQuery();
+                    result = cmd.ExecuteNonQuery();
                 }
-                return num;
+                return result;
             }
             finally
             {
