@@ -319,14 +319,14 @@ namespace HouseClient.Tools
         /// <returns></returns>
         private static bool BeginRepair(string dbPath)
         {
-            bool isSucceed = true;
+            bool isInRepair = true;
             string key = dbPath.ToLower();
             if (!_RepairDBList.Contains(key))
             {
-                isSucceed = false;
+                isInRepair = false;
                 _RepairDBList.Add(key);
             }
-            return isSucceed;
+            return isInRepair;
         }
 
         /// <summary>
