@@ -5,10 +5,6 @@ using System.IO;
 using System.Xml;
 using HouseClient;
 using Openlab.Utils.Html;
-using ArrayList = System.Collections.ArrayList;
-using Object = System.Object;
-using String = System.String;
-using StringBuilder = System.Text.StringBuilder;
 namespace HouseCommon {
     public delegate string DelGetCityId(String url);
     public class CitySiteConfig {
@@ -193,29 +189,29 @@ namespace HouseCommon {
             // 0=未知 1=普通住宅 2=别墅 4=商铺 8=写字楼 16=厂房 32=库房 64=地皮园区 128=展会
             int siteType = 0;
             if (String.IsNullOrEmpty(config._ele.GetAttribute("type"))) {
-                siteType = 255;
+                siteType = (int)HouseDataMainType.All;
             } else if (!String.IsNullOrEmpty(config._ele.GetAttribute("type")) && config._ele.GetAttribute("type") != "all") {
                 String[] types = config._ele.GetAttribute("type").Split(new char[] { ',' });
                 int hType = 0;
                 foreach (string type in types) {
                     if (type == "villa") {
-                        hType |= 2;
+                        hType |= (int)HouseDataMainType.Villa;
                     } else if (type == "office") {
-                        hType |= 8;
+                        hType |= (int)HouseDataMainType.Office;
                     } else if (type == "shop") {
-                        hType |= 4;
+                        hType |= (int)HouseDataMainType.Shop;
                     } else if (type == "factory") {
-                        hType |= 16;
+                        hType |= (int)HouseDataMainType.Factory;
                     } else if (type == "ground") {
-                        hType |= 64;
+                        hType |= (int)HouseDataMainType.Ground;
                     } else if (type == "store") {
-                        hType |= 32;
+                        hType |= (int)HouseDataMainType.Store;
                     } else if (type == "car") {
                         hType |= 32;
                     } else if (type == "want") {
-                        hType |= 256;
+                        hType |= (int)HouseDataMainType.Want;
                     } else {
-                        hType |= 1;
+                        hType |= (int)HouseDataMainType.House;
                     }
                 }
                 siteType = hType;
