@@ -194,8 +194,7 @@ namespace HouseCommon
                     #region 加载站点配置文件
                     foreach (CitySiteConfig c in _list)
                     {
-                        config = c;
-                        config.LoadConfig();
+                        c.LoadConfig();
                     }
                     #endregion
                 }
